@@ -3,6 +3,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using Microsoft.AnalysisServices;
+using VALRELIO.Runtime.Metadata.Model.Function;
 
 namespace VALRELIO.BI.Cube.Example
 {
@@ -29,9 +30,47 @@ namespace VALRELIO.BI.Cube.Example
             };
             ThemeInfo theme = SampleWarehouse.Theme();
 
-            new CubeOper(connection).Create(theme);
+            var cubeOper = new CubeOper(connection);
+            cubeOper.Create(theme);
             Print("After Create", connection);
+
+            cubeOper.ProcessByData(theme);
+            PrintStates("After ProcessByData", connection);
+            cubeOper.ProcessByFull(theme);
+            PrintStates("After ProcessByFull", connection);
+            cubeOper.ProcessByAdd(theme);
+            PrintStates("After ProcessByAdd", connection);
+            cubeOper.ProcessByStructure(theme);
+            PrintStates("After ProcessByStructure", connection);
+
+            theme.Groups[0].Measures.Add(SampleWarehouse.Measure("MsrSalesCount", "Sales Count", "SalesId", AggregateFunction.Count, "#,##0"));
+            cubeOper.Update(theme);
+            Print("After Update with the measure Sales Count added", connection);
+            cubeOper.Delete(theme);
+            Print("After Delete", connection);
+            new CubeOper(connection).Create(theme);
+            Print("After Create again from a new CubeOper", connection);
+            cubeOper.DeleteDataBase();
+            Print("After DeleteDataBase", connection);
             return 0;
+        }
+
+        public static void PrintStates(string title, MSOlapConnection connection)
+        {
+            Console.WriteLine("== " + title);
+            var server = new Server();
+            server.Connect(connection.MSOlapDBServer);
+            Database db = server.Databases.GetByName(connection.MSOlapDBName);
+            foreach (Dimension d in db.Dimensions) Console.WriteLine("  Dimension " + d.Name + " " + State(d));
+            foreach (Microsoft.AnalysisServices.Cube c in db.Cubes)
+            {
+                Console.WriteLine("  Cube " + c.Name + " " + State(c));
+                foreach (MeasureGroup g in c.MeasureGroups)
+                {
+                    Console.WriteLine("    MeasureGroup " + g.Name + " " + State(g));
+                    foreach (Partition p in g.Partitions) Console.WriteLine("      Partition " + p.Name + " " + State(p));
+                }
+            }
         }
 
         public static void Print(string title, MSOlapConnection connection)

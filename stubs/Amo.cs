@@ -102,6 +102,7 @@ namespace Microsoft.AnalysisServices
 
         public T Add(T item)
         {
+            if (item.ID == null) item.ID = item.Name;
             if (Find(item.ID) != null) throw new InvalidOperationException("An object with ID '" + item.ID + "' already exists.");
             item.Parent = Owner;
             item.Detach = () => items.Remove(item);
@@ -210,6 +211,7 @@ namespace Microsoft.AnalysisServices
     {
         public static OleDbType GetRestrictedOleDbType(Type type)
         {
+            if (type == typeof(byte[])) return OleDbType.Binary;
             switch (Type.GetTypeCode(type))
             {
                 case TypeCode.Int64: return OleDbType.BigInt;

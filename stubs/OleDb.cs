@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 
 namespace System.Data.OleDb
 {
-    public enum OleDbType { BigInt, Integer, SmallInt, Double, Single, Numeric, Boolean, Date, WChar }
+    public enum OleDbType { BigInt, Integer, SmallInt, Double, Single, Numeric, Boolean, Date, WChar, Binary }
 
     public class OleDbConnection : SqliteConnection
     {

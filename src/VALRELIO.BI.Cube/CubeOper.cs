@@ -55,7 +55,8 @@ namespace VALRELIO.BI.Cube
         /// </summary>
         public void Update(IThemeInfo themeInfo)
         {
-
+            Delete(themeInfo);
+            Create(themeInfo);
         }
         /// <summary>
         /// 删除主题
@@ -65,7 +66,7 @@ namespace VALRELIO.BI.Cube
             InitMDDB();
             mddb.Connect(msOlapConnection.MSOlapDBServer);
             mddb.LinkDatabase(msOlapConnection.MSOlapDBName);
-            mddb.DeleteCube(themeInfo.Name);
+            mddb.DeleteCube(AliasHelper.GetDefaultAlias(themeInfo.Alias, themeInfo.Name));
             mddb.Disconnect();
         }
         /// <summary>
@@ -73,14 +74,18 @@ namespace VALRELIO.BI.Cube
         /// </summary>
         public void ProcessByFull(IThemeInfo themeInfo)
         {
-            
+            LinkCube(themeInfo);
+            mddb.ProcessCubeByFull();
+            mddb.Disconnect();
         }
         /// <summary>
         /// 将事实表主键大于当前主键的数据导入主题
         /// </summary>
         public void ProcessByAdd(IThemeInfo themeInfo)
         {
-            
+            LinkCube(themeInfo);
+            mddb.ProcessCubeByAdd();
+            mddb.Disconnect();
         }
         /// <summary>
         ///  导入数据
@@ -95,13 +100,13 @@ namespace VALRELIO.BI.Cube
 
             foreach (IDimInfo d in dims)
             {
-                mddb.LinkDim(d.Name);
+                mddb.LinkDim(AliasHelper.GetDefaultAlias(d.Alias, d.Name));
                 mddb.ProcessDataByDim();
             }
-            mddb.LinkCube(themeInfo.Name);
+            mddb.LinkCube(AliasHelper.GetDefaultAlias(themeInfo.Alias, themeInfo.Name));
             foreach (IGroupInfo g in themeInfo.Groups)
             {
-                mddb.LinkGroup(g.Name);
+                mddb.LinkGroup(AliasHelper.GetDefaultAlias(g.Alias, g.Name));
                 mddb.ProcessDataByGroup();
             }
             mddb.Disconnect();
@@ -111,7 +116,19 @@ namespace VALRELIO.BI.Cube
         /// </summary>
         public void ProcessByStructure(IThemeInfo themeInfo)
         {
-            
+            LinkCube(themeInfo);
+            mddb.ProcessCubeByStructure();
+            mddb.Disconnect();
+        }
+        /// <summary>
+        /// 连接主题的立方体
+        /// </summary>
+        private void LinkCube(IThemeInfo themeInfo)
+        {
+            InitMDDB();
+            mddb.Connect(msOlapConnection.MSOlapDBServer);
+            mddb.LinkDatabase(msOlapConnection.MSOlapDBName);
+            mddb.LinkCube(AliasHelper.GetDefaultAlias(themeInfo.Alias, themeInfo.Name));
         }
         #endregion
         /// <summary>
@@ -146,7 +163,11 @@ namespace VALRELIO.BI.Cube
             string dsvName = theme.Name;
             string diagramName = AliasHelper.GetDefaultAlias(theme.Alias, theme.Name);
             //添加视图及表
-            mddb.CreateView(diagramName, dsvName, msOlapConnection.DWConnecting, nameList);
+            if (!mddb.CreateView(diagramName, dsvName, msOlapConnection.DWConnecting, nameList))
+            {
+                //视图已存在，沿用其表及关系
+                return;
+            }
             //生成关系图
             //遍历表,对于有外键的表，先加外键
             foreach (string tableName in fullNames)
@@ -193,7 +214,7 @@ namespace VALRELIO.BI.Cube
         private void CreateDim(IDimInfo dim)
         {
             AbstractBuildDim buildDim = null;
-            if (mddb.LinkDim(dim.Name))
+            if (mddb.LinkDim(AliasHelper.GetDefaultAlias(dim.Alias, dim.Name)))
             {
                 return;
             }

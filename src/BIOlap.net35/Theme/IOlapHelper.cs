@@ -161,6 +161,9 @@ namespace VALRELIO.BI.Cube
         void CreateAttributeRelationships(string pLevelName, string fLevelName);
 
         void ProcessCubeByFull();
+        void ProcessCubeByAdd();
+        void ProcessCubeByData();
+        void ProcessCubeByStructure();
         void ProcessDataByDim();
         void ProcessDataByGroup();
     }

@@ -277,7 +277,7 @@ namespace VALRELIO.BI.Cube
         /// <returns></returns>
         public bool CreateView(string viewName, string id, string dwConnectionString, List<string> tableNames)
         {
-            if (false == database.DataSourceViews.ContainsName(viewName))
+            if (false == LinkView(viewName))
             {
                 DataSet ds = GenerateDWSchema(dwConnectionString, tableNames);
 
@@ -421,6 +421,7 @@ namespace VALRELIO.BI.Cube
             }
 
             dimension = database.Dimensions.GetByName(dimName);
+            attributesColl = dimension.Attributes;
             return true;
         }
 
@@ -637,7 +638,7 @@ namespace VALRELIO.BI.Cube
         /// <returns></returns>
         public bool CreateCube(string cubeName, string id, string dataSourceViewName)
         {
-            if (false == this.database.Cubes.ContainsName(cubeName))
+            if (false == LinkCube(cubeName))
             {
                 this.cube = this.database.Cubes.Add(cubeName, id);
                 this.dataSourceView = this.database.DataSourceViews.GetByName(dataSourceViewName);
@@ -834,7 +835,7 @@ namespace VALRELIO.BI.Cube
         /// <param name="dateTime">日期</param>
         public void CreatePartition(string tableName, DateTime dateTime)
         {
-            string parName = tableName + DateTime.Now.ToString("yyyyMM");
+            string parName = tableName + dateTime.ToString("yyyyMM");
             if (this.measureGroup.Partitions.IndexOfName(parName) < 0)
             {
                 this.partition = this.measureGroup.Partitions.Add(parName);
