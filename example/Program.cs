@@ -1,8 +1,16 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using Microsoft.Data.Sqlite;
 using Microsoft.AnalysisServices;
+using CellSet = Microsoft.AnalysisServices.AdomdClient.CellSet;
+using Position = Microsoft.AnalysisServices.AdomdClient.Position;
+using AdomdConnection = Microsoft.AnalysisServices.AdomdClient.AdomdConnection;
+using AdomdCommand = Microsoft.AnalysisServices.AdomdClient.AdomdCommand;
+using VALRELIO.BI.Stubs;
 using VALRELIO.Runtime.Metadata.Model.Function;
 
 namespace VALRELIO.BI.Cube.Example
@@ -34,6 +42,19 @@ namespace VALRELIO.BI.Cube.Example
             cubeOper.Create(theme);
             Print("After Create", connection);
 
+            var helper = new OlapHelper();
+            helper.Connect(connection.MSOlapDBServer);
+            helper.LinkDatabase(connection.MSOlapDBName);
+            helper.LinkCube("Sales Analysis");
+            helper.CreateComputeMeasure("Revenue");
+            helper.UpdateCube();
+            helper.ProcessCubeByFull();
+            helper.Disconnect();
+            using (new XmlaServer(connection.MSOlapDBServer))
+            {
+                Query("Data Source=" + connection.MSOlapDBServer + ";Catalog=" + connection.MSOlapDBName + ";User ID=example;Password=example", dwFile);
+            }
+
             cubeOper.ProcessByData(theme);
             PrintStates("After ProcessByData", connection);
             cubeOper.ProcessByFull(theme);
@@ -53,6 +74,73 @@ namespace VALRELIO.BI.Cube.Example
             cubeOper.DeleteDataBase();
             Print("After DeleteDataBase", connection);
             return 0;
+        }
+
+        /// <summary>
+        /// Each DBASOlap job on the cube that Create built.
+        /// </summary>
+        public static void Query(string connectionString, string dwFile)
+        {
+            var olap = new DBASOlap(connectionString);
+            const string cube = "Sales Analysis";
+            Console.WriteLine("== DBASOlap through the XMLA endpoint");
+            Console.WriteLine("GetCubeDefNames: " + string.Join(", ", olap.GetCubeDefNames()));
+            foreach (MeasureEntity m in olap.GetAllMeasures(cube))
+            {
+                Console.WriteLine("GetAllMeasures: " + m.UniqueName + " group '" + m.MeasureGroup + "' folder '" + m.Folder + "'");
+            }
+            Console.WriteLine("GetAllMeasuresFolder: " + string.Join(", ", olap.GetAllMeasuresFolder(cube).Select(f => "'" + f + "'")));
+            Console.WriteLine("GetDimensions: " + Names(olap.GetDimensions(cube)));
+            Console.WriteLine("GetDimensionAttributes [Date]: " + Names(olap.GetDimensionAttributes(cube, "[Date]")));
+            Console.WriteLine("GetDimensionHierarchies [Date]: " + Names(olap.GetDimensionHierarchies(cube, "[Date]")));
+            Console.WriteLine("GetHierarchyLevels [Date].[Calendar]: " + Names(olap.GetHierarchyLevels(cube, "[Date].[Calendar]")));
+            Console.WriteLine("GetLevelMembers [Date].[Calendar].[Year]: " + Names(olap.GetLevelMembers(cube, "[Date].[Calendar].[Year]")));
+            Console.WriteLine("GetMemberChildren [Date].[Calendar].[Year].&[2024]: " + Names(olap.GetMemberChildren(cube, "[Date].[Calendar].[Year].&[2024]")));
+            Console.WriteLine("GetLevelProperties [Date].[Calendar].[Day]: " + Names(olap.GetLevelProperties(cube, "[Date].[Calendar].[Day]")));
+            ArrayList up = new ArrayList(), down = new ArrayList();
+            olap.GetDrillAtt(cube, "[Date].[Month]", ref up, ref down);
+            Console.WriteLine("GetDrillAtt [Date].[Month]: up " + string.Join(",", up.Cast<object>()) + " down " + string.Join(",", down.Cast<object>()));
+
+            string byYear = "SELECT {[Measures].[Quantity], [Measures].[Amount], [Measures].[Revenue]} ON COLUMNS, [Date].[Calendar].[Year].Members ON ROWS FROM [" + cube + "]";
+            Print("ExecuteDataTable by year", olap.ExecuteDataTable(byYear));
+            using (var sqlite = new SqliteConnection("Data Source=" + dwFile))
+            {
+                sqlite.Open();
+                var table = new DataTable();
+                table.Load(new SqliteCommand("SELECT d.Year, SUM(s.Quantity) AS Quantity, SUM(s.Amount) AS Amount, SUM(s.Quantity) * SUM(s.Amount) AS Revenue"
+                    + " FROM Sales s JOIN DimDate d ON d.DateKey = s.DateKey GROUP BY d.Year ORDER BY d.Year", sqlite).ExecuteReader());
+                Print("The same by SQL over the warehouse", table);
+            }
+            Print("ExecuteDataTable of the measures", olap.ExecuteDataTable("SELECT [Measures].Members ON 0 FROM [" + cube + "]"));
+            DataSet dataSet = olap.ExecuteDataSet(new List<string> { byYear, "SELECT [Product].[Categories].[Category].Members ON 0 FROM [" + cube + "]" });
+            Print("ExecuteDataSet, second table", dataSet.Tables[1]);
+            List<CellSet> list = olap.ExecuteCellSet(new List<string> { byYear });
+            Console.WriteLine("ExecuteCellSet (list): " + list[0].Cells.Count + " cells, first " + list[0][0].FormattedValue);
+            Dictionary<string, CellSet> byName = olap.ExecuteCellSet(new Dictionary<string, string> { { "categories", "SELECT [Product].[Categories].[Category].Members ON 0 FROM [" + cube + "]" } });
+            CellSet categories = byName["categories"];
+            Console.WriteLine("ExecuteCellSet (dictionary): " + string.Join(", ", categories.Axes[0].Positions.Cast<Position>().Select((p, i) => p.Members[0].Caption + " " + categories[i].FormattedValue)));
+            // A member reads its children through the connection of its cellset, so that one stays open here.
+            using (var adomd = new AdomdConnection(connectionString))
+            {
+                adomd.Open();
+                CellSet years = new AdomdCommand(byYear, adomd).ExecuteCellSet();
+                var members = years.Axes[1].Positions.Cast<Position>().ToDictionary(p => p.Members[0].UniqueName, p => p.Members[0]);
+                Console.WriteLine("GetChildrenCount: " + string.Join(", ", olap.GetChildrenCount(members).Select(c => c.Key + " " + c.Value)));
+            }
+            Console.WriteLine("ExecuteNonQuery (Process): " + olap.ExecuteNonQuery("<Process xmlns=\"http://schemas.microsoft.com/analysisservices/2003/engine\"><Object><DatabaseID>SalesDB</DatabaseID>"
+                + "<CubeID>SalesTheme</CubeID></Object><Type>ProcessFull</Type></Process>"));
+        }
+
+        private static string Names(List<AttribEntity> items)
+        {
+            return string.Join(", ", items.Select(a => a.Name + " " + a.UniqueName + (a.ParentLevel == null ? "" : " (level " + a.ParentLevel + ")")));
+        }
+
+        private static void Print(string title, DataTable table)
+        {
+            Console.WriteLine(title + ":");
+            Console.WriteLine("  | " + string.Join(" | ", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
+            foreach (DataRow row in table.Rows) Console.WriteLine("  | " + string.Join(" | ", row.ItemArray));
         }
 
         public static void PrintStates(string title, MSOlapConnection connection)

@@ -389,7 +389,7 @@ namespace VALRELIO.BI.Cube
                 {
                     connection.Open();
                     //循环数据库的Cubs数组集合
-                    CubeDef _cube = connection.Cubes[strCube];
+                    CubeDef _cube = connection.Cubes.Find(strCube);
                     if (_cube == null)
                         return mList;
                     //循环cub的Measures数组集合
@@ -435,7 +435,7 @@ namespace VALRELIO.BI.Cube
                 {
                     connection.Open();
                     //循环数据库的Cubs数组集合
-                    CubeDef _cube = connection.Cubes[strCube];
+                    CubeDef _cube = connection.Cubes.Find(strCube);
                     if (_cube == null)
                         return listFolder;
                     string tempFolder = "";
@@ -483,7 +483,7 @@ namespace VALRELIO.BI.Cube
                 using (AdomdConnection connection = new AdomdConnection(ConnectionString))
                 {
                     connection.Open();
-                    CubeDef _cube = connection.Cubes[strCube];
+                    CubeDef _cube = connection.Cubes.Find(strCube);
                     if (_cube == null)
                         return attrlist;
 
@@ -520,7 +520,7 @@ namespace VALRELIO.BI.Cube
                 using (AdomdConnection connection = new AdomdConnection(ConnectionString))
                 {
                     connection.Open();
-                    CubeDef _cube = connection.Cubes[strCube];
+                    CubeDef _cube = connection.Cubes.Find(strCube);
                     if (_cube == null)
                         return attrlist;
 
@@ -559,7 +559,7 @@ namespace VALRELIO.BI.Cube
                 using (AdomdConnection connection = new AdomdConnection(ConnectionString))
                 {
                     connection.Open();
-                    CubeDef _cube = connection.Cubes[strCube];
+                    CubeDef _cube = connection.Cubes.Find(strCube);
                     if (_cube == null)
                         return attrlist;
 
@@ -598,7 +598,7 @@ namespace VALRELIO.BI.Cube
                 using (AdomdConnection connection = new AdomdConnection(ConnectionString))
                 {
                     connection.Open();
-                    CubeDef _cube = connection.Cubes[strCube];
+                    CubeDef _cube = connection.Cubes.Find(strCube);
                     if (_cube == null)
                         return attrlist;
 
@@ -634,7 +634,7 @@ namespace VALRELIO.BI.Cube
                 using (AdomdConnection connection = new AdomdConnection(ConnectionString))
                 {
                     connection.Open();
-                    CubeDef _cube = connection.Cubes[strCube];
+                    CubeDef _cube = connection.Cubes.Find(strCube);
                     if (_cube == null)
                         return attrlist;
                     Level _level = (Level)_cube.GetSchemaObject(SchemaObjectType.ObjectTypeLevel, strLevel);
@@ -671,7 +671,7 @@ namespace VALRELIO.BI.Cube
                 using (AdomdConnection connection = new AdomdConnection(ConnectionString))
                 {
                     connection.Open();
-                    CubeDef _cube = connection.Cubes[strCube];
+                    CubeDef _cube = connection.Cubes.Find(strCube);
                     if (_cube == null)
                         return attrlist;
                     Member _Member = (Member)_cube.GetSchemaObject(SchemaObjectType.ObjectTypeMember, strMember);
@@ -708,7 +708,7 @@ namespace VALRELIO.BI.Cube
                 using (AdomdConnection connection = new AdomdConnection(ConnectionString))
                 {
                     connection.Open();
-                    CubeDef _cube = connection.Cubes[strCube];
+                    CubeDef _cube = connection.Cubes.Find(strCube);
                     if (_cube == null)
                         return attrlist;
                     Level _level = (Level)_cube.GetSchemaObject(SchemaObjectType.ObjectTypeLevel, strLevel);
@@ -749,7 +749,7 @@ namespace VALRELIO.BI.Cube
                 using (AdomdConnection connection = new AdomdConnection(ConnectionString))
                 {
                     connection.Open();
-                    CubeDef _cube = connection.Cubes[strCube];
+                    CubeDef _cube = connection.Cubes.Find(strCube);
                     if (_cube == null)
                         return false;
 
