@@ -119,12 +119,6 @@ namespace VALRELIO.BI.Stubs
                     rowset = new Rowset("DataSourceName,DataSourceDescription,URL,DataSourceInfo,ProviderName,ProviderType,AuthenticationMode");
                     rowset.Add("Local", "Analysis Services stand-in", Url, "", "", "MDP", "Unauthenticated");
                     break;
-                case "DBSCHEMA_CATALOGS":
-                    rowset = new Rowset("CATALOG_NAME,DESCRIPTION,ROLES,DATE_MODIFIED:dateTime");
-                    var server = new Server();
-                    server.Connect(Url);
-                    foreach (Database db in server.Databases) rowset.Add(db.Name, "", "", DateTime.Now);
-                    break;
                 default:
                     rowset = SchemaRowset(type, Catalog(discover, restrictions), restrictions);
                     break;
