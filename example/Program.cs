@@ -73,6 +73,7 @@ namespace VALRELIO.BI.Cube.Example
             Print("After Create again from a new CubeOper", connection);
             cubeOper.DeleteDataBase();
             Print("After DeleteDataBase", connection);
+            Directory.Delete(dir, true);
             return 0;
         }
 
