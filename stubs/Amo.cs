@@ -1,7 +1,8 @@
 // Stand-in for Microsoft.AnalysisServices (AMO), which NuGet does not serve: the object model that OlapHelper and the
 // dimension builders call, called members only. The server behind it is a plain in-process store, one per server
-// name: a new Server().Connect(sameName) sees what earlier calls made. Update leaves an object unprocessed; Process
-// reads the object's bound warehouse tables through its data source (see Warehouse.cs) and marks it processed.
+// name: a new Server().Connect(sameName) sees what earlier calls made. Update leaves an object unprocessed and fails
+// once the object is no longer in its database; Process reads the object's bound warehouse tables through its data
+// source (see Warehouse.cs) and marks it processed.
 // Lookups: GetByName/ContainsName/IndexOfName by Name; the string indexer by ID; Add(name) gives ID = name.
 using System;
 using System.Collections;
@@ -50,7 +51,11 @@ namespace Microsoft.AnalysisServices
 
     public class MajorObject : ModelComponent
     {
-        public virtual void Update() { }
+        public virtual void Update()
+        {
+            if (Database == null) throw new InvalidOperationException("'" + Name + "' is not in a database on the server.");
+        }
+
         public void Update(UpdateOptions options) { Update(); }
         public void Drop()
         {
@@ -63,7 +68,11 @@ namespace Microsoft.AnalysisServices
         public AnalysisState State { get; set; }
         public DateTime LastProcessed { get; set; }
 
-        public override void Update() { State = AnalysisState.Unprocessed; }
+        public override void Update()
+        {
+            base.Update();
+            State = AnalysisState.Unprocessed;
+        }
 
         public void Process(ProcessType type)
         {
@@ -105,13 +114,18 @@ namespace Microsoft.AnalysisServices
             if (item.ID == null) item.ID = item.Name;
             if (Find(item.ID) != null) throw new InvalidOperationException("An object with ID '" + item.ID + "' already exists.");
             item.Parent = Owner;
-            item.Detach = () => items.Remove(item);
+            item.Detach = () => Remove(item);
             items.Add(item);
             return item;
         }
 
-        public void Remove(T item) { items.Remove(item); }
-        public void Remove(T item, bool cleanUp) { items.Remove(item); }
+        public void Remove(T item)
+        {
+            items.Remove(item);
+            item.Parent = null;
+        }
+
+        public void Remove(T item, bool cleanUp) { Remove(item); }
         public void Remove(string id) { items.Remove(Find(id)); }
 
         public IEnumerator<T> GetEnumerator() { return items.GetEnumerator(); }

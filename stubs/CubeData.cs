@@ -28,7 +28,8 @@ namespace VALRELIO.BI.Stubs
         /// <summary>1 user, 2 attribute, 3 parent-child hierarchy.</summary>
         public int Origin;
         public List<OlapLevel> Levels = new List<OlapLevel>();
-        public OlapMember AllMember { get { return Levels[0].Members[0]; } }
+        /// <summary>Null for the measures and for a non-aggregatable attribute, which have no All member.</summary>
+        public OlapMember AllMember { get { return Levels[0].Members.FirstOrDefault(m => m.Type == 2); } }
     }
 
     internal class OlapLevel
@@ -228,6 +229,13 @@ namespace VALRELIO.BI.Stubs
                 level.Members = level.Attribute.OrderBy == OrderBy.Name
                     ? level.Members.OrderBy(m => m.Caption, StringComparer.Ordinal).ToList()
                     : level.Members.OrderBy(m => m.Key, KeyComparer.Instance).ToList();
+            }
+            if (names == null && !attributes[0].IsAggregatable)
+            {
+                // a non-aggregatable attribute's hierarchy has no All level
+                h.Levels.RemoveAt(0);
+                levels[0].Number = 0;
+                levels[0].Members.ForEach(m => m.Parent = null);
             }
         }
 

@@ -175,7 +175,7 @@ namespace VALRELIO.BI.Stubs
                         {
                             bool measures = h.Dimension.CubeDimension == null;
                             rowset.Add(db.Name, null, cube.Cube.Name, h.Dimension.UniqueName, h.Name, h.UniqueName, h.Name, measures ? 2 : 3, h.Levels.Sum(l => l.Members.Count),
-                                h.Levels[0].Members.Count > 0 ? h.Levels[0].Members[0].UniqueName : null, measures ? null : h.AllMember.UniqueName, "", 0, false, false, true,
+                                h.Levels[0].Members.Count > 0 ? h.Levels[0].Members[0].UniqueName : null, h.AllMember == null ? null : h.AllMember.UniqueName, "", 0, false, false, true,
                                 h.Dimension.Hierarchies.IndexOf(h), true, true, h.Origin, "");
                         }
                     }
@@ -188,7 +188,7 @@ namespace VALRELIO.BI.Stubs
                     {
                         foreach (OlapLevel l in cube.Levels)
                         {
-                            bool all = l.Number == 0 && l.Hierarchy.Dimension.CubeDimension != null;
+                            bool all = l.Attribute == null && l.Hierarchy.Dimension.CubeDimension != null;
                             rowset.Add(db.Name, null, cube.Cube.Name, l.Hierarchy.Dimension.UniqueName, l.Hierarchy.UniqueName, l.Name, l.UniqueName, l.Name, l.Number,
                                 l.Members.Count, all ? 1 : 0, "", 0, 0, true, l.Hierarchy.Origin, l.Attribute == null ? null : l.Attribute.Name);
                         }

@@ -51,6 +51,8 @@ namespace VALRELIO.BI.Cube.Tests
             Assert.Equal("Date=[Date], Product=[Product], Channel=[Channel], Region=[Region], Dept=[Dept]", Names(olap.GetDimensions(Cube)));
             Assert.Equal("Year=[Date].[Year].[Year], Month=[Date].[Month].[Month], Day=[Date].[Day].[Day]", Names(olap.GetDimensionAttributes(Cube, "[Date]")));
             Assert.Equal("Calendar=[Date].[Calendar]", Names(olap.GetDimensionHierarchies(Cube, "[Date]")));
+            TestWarehouse.Database(fixture.Connection).Dimensions.GetByName("Channel").Attributes[0].IsAggregatable = false;
+            Assert.Equal("Channel=[Channel].[Channel].[Channel]", Names(olap.GetDimensionAttributes(Cube, "[Channel]")));
             Assert.Equal("(All)=[Date].[Calendar].[(All)], Year=[Date].[Calendar].[Year], Month=[Date].[Calendar].[Month], Day=[Date].[Calendar].[Day]",
                 Names(olap.GetHierarchyLevels(Cube, "[Date].[Calendar]")));
         }

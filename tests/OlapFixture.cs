@@ -33,7 +33,7 @@ namespace VALRELIO.BI.Cube.Tests
             helper.LinkCube(Cube);
             helper.LinkGroup("Sales");
             helper.CreateMeasure("Sales", "Amount", "MsrMaxAmount", "Max Amount", "", "0.0", "Money", Microsoft.AnalysisServices.AggregationFunction.Max);
-            helper.CreateComputeMeasure("Revenue");
+            helper.CreateComputeMeasure("Revenue", "[Measures].[Quantity] * [Measures].[Amount]");
             helper.UpdateCube();
             helper.ProcessCubeByFull();
             endpoint = new XmlaServer(Connection.MSOlapDBServer);

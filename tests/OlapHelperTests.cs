@@ -66,7 +66,9 @@ namespace VALRELIO.BI.Cube.Tests
             Assert.True(helper.LinkView("Sales Analysis"));
             Assert.True(helper.LinkDim("Date"));
             Assert.True(helper.CreateLevel("Day Name", "LvDayName", "DimDate", "Day", "Day"));
-            Assert.True(helper.CreateHie("Years", "YearsHie", new List<string> { "Year", "Day Name" }));
+            Assert.True(helper.CreateHie("Years", "YearsHie", new List<string> { "Year" }));
+            Assert.True(helper.LinkHie("Calendar"));
+            Assert.True(helper.CreateHie("Years", "YearsHie", new List<string> { "Day Name" }));
             Assert.False(helper.CreateHie("Years", "YearsHie"));
             Assert.True(helper.LinkHie("Calendar"));
             helper.DeleteHieLevel("Day");
@@ -123,11 +125,11 @@ namespace VALRELIO.BI.Cube.Tests
         public void AComputedMeasureIsAnMdxScriptCommandOfTheCube()
         {
             Assert.True(helper.LinkCube("Sales Analysis"));
-            helper.CreateComputeMeasure("Revenue");
+            helper.CreateComputeMeasure("Price", "[Measures].[Amount] / [Measures].[Quantity]");
             helper.UpdateCube();
 
-            MdxScript script = TestWarehouse.Database(connection).Cubes.GetByName("Sales Analysis").MdxScripts.GetByName("Revenue");
-            Assert.Equal("Calculated; Create Member CurrentCube.[Measures].[Revenue] As [Measures].[Quantity] * [Measures].[Amount]", Assert.Single(script.Commands).Text);
+            MdxScript script = TestWarehouse.Database(connection).Cubes.GetByName("Sales Analysis").MdxScripts.GetByName("Price");
+            Assert.Equal("CALCULATE; Create Member CurrentCube.[Measures].[Price] As [Measures].[Amount] / [Measures].[Quantity]", Assert.Single(script.Commands).Text);
         }
 
         [Fact]
@@ -158,9 +160,10 @@ namespace VALRELIO.BI.Cube.Tests
 
             Database db = TestWarehouse.Database(connection);
             Assert.Equal(new[] { "alice", "bob" }, db.Roles.GetByName("Readers").Members.Select(m => m.Name));
+            Assert.Equal(new[] { "Everyone" }, db.Roles.GetByName("role").Members.Select(m => m.Name));
             DatabasePermission permission = Assert.Single(db.DatabasePermissions, p => p.RoleID == "Readers");
             Assert.Equal(ReadAccess.Allowed, permission.Read);
-            Assert.True(permission.Process);
+            Assert.All(db.DatabasePermissions, p => Assert.False(p.Administer || p.Process || p.ReadDefinition != ReadDefinitionAccess.None));
         }
     }
 }

@@ -17,7 +17,7 @@ namespace VALRELIO.BI.Cube
         /// <returns></returns>
         bool Connect(string serverName);
 
-        void CreateComputeMeasure(string name);
+        void CreateComputeMeasure(string name, string expression);
 
 
         bool CreateCube(string cubeName, string id, string dataSourceViewName);

@@ -234,8 +234,8 @@ namespace VALRELIO.BI.Cube
         {
             if (LinkDataSource(dataSourceName))
             {
+                this.dataSource.Drop();
                 this.database.DataSources.Remove(dataSource);
-                UpdateDataSource();
             }
         }
 
@@ -344,8 +344,8 @@ namespace VALRELIO.BI.Cube
         {
             if (LinkView(viewName))
             {
+                this.dataSourceView.Drop();
                 this.database.DataSourceViews.Remove(this.dataSourceView);
-                UpdateView();
             }
         }
 
@@ -550,7 +550,7 @@ namespace VALRELIO.BI.Cube
         /// <returns></returns>
         public bool CreateHie(string hieName, string id)
         {
-            if (!this.dimension.Hierarchies.ContainsName(hieName))
+            if (!LinkHie(hieName))
             {
                 hierarchy = this.dimension.Hierarchies.Add(hieName, id);
                 hierarchy.AllMemberName = "All";
@@ -916,11 +916,12 @@ namespace VALRELIO.BI.Cube
         /// 创建计算型度量
         /// </summary>
         /// <param name="name"></param>
-        public void CreateComputeMeasure(string name)
+        /// <param name="expression"></param>
+        public void CreateComputeMeasure(string name, string expression)
         {
-            string s = "Calculated; " +
+            string s = "CALCULATE; " +
                                     "Create Member CurrentCube.[Measures].[" + name + "] As " +
-                                    "[Measures].[Quantity] * [Measures].[Amount]";
+                                    expression;
             this.mdxScript = new MdxScript();
             this.command = new Command();
             this.mdxScript.Name = name;
@@ -1086,10 +1087,10 @@ namespace VALRELIO.BI.Cube
             if (isExist == false)
             {
                 databasePermission = this.database.DatabasePermissions.Add(role.ID);
-                databasePermission.Administer = true;
-                databasePermission.Process = true;
+                databasePermission.Administer = false;
+                databasePermission.Process = false;
                 databasePermission.Read = ReadAccess.Allowed;
-                databasePermission.ReadDefinition = ReadDefinitionAccess.Allowed;
+                databasePermission.ReadDefinition = ReadDefinitionAccess.None;
                 databasePermission.Update();
             }
         }

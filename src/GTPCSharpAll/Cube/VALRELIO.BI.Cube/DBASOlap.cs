@@ -531,8 +531,8 @@ namespace VALRELIO.BI.Cube
                         {
                             //代表当前属性本身
                             var attr = new AttribEntity();
-                            attr.Name = m.Levels[1].Name;
-                            attr.UniqueName = m.Levels[1].UniqueName;
+                            attr.Name = m.Levels[m.Levels.Count - 1].Name;
+                            attr.UniqueName = m.Levels[m.Levels.Count - 1].UniqueName;
                             attrlist.Add(attr);
                         }
                     }
