@@ -44,10 +44,10 @@ namespace VALRELIO.BI.Cube
         {
             //只存在一级的情况
             IDataDictLevelInfo root = dim.LevelInfos[0] as IDataDictLevelInfo;
-            string first = root.DwTable;
-            string second = "SYS_PERENTKEY";
-            string third = "SYS_KEY";
-            mddb.CreateViewRelation(first, second, first, third);
+            string tableName = root.DwTable;
+            string parentKeyColumn = "SYS_PERENTKEY";
+            string keyColumn = "SYS_KEY";
+            mddb.CreateViewRelation(tableName, parentKeyColumn, tableName, keyColumn);
             //更新视图
             mddb.UpdateView();
         }

@@ -35,13 +35,13 @@ namespace VALRELIO.BI.Cube
             List<ILevelInfo> keyAttributes = levels.FindAll(m => string.IsNullOrEmpty(m.ExtData.GetValue("IsTableKey")));
 
             //创建日期内部的属性关系
-            ILevelInfo aim;
+            ILevelInfo tableKey;
             foreach (ILevelInfo levelInfo in keyAttributes)
             {
-                aim = levels.Find(m => m.ExtData.GetValue("IsTableKey") == "true" && m.DwTable == levelInfo.DwTable);
-                if (aim != null)
+                tableKey = levels.Find(m => m.ExtData.GetValue("IsTableKey") == "true" && m.DwTable == levelInfo.DwTable);
+                if (tableKey != null)
                 {
-                    mddb.CreateAttributeRelationships(aim.Name, levelInfo.Name);
+                    mddb.CreateAttributeRelationships(tableKey.Name, levelInfo.Name);
                 }
 
             }
@@ -49,11 +49,11 @@ namespace VALRELIO.BI.Cube
             keyAttributes = levels.FindAll(m => m.ExtData.GetValue("IsTableKey") == "true");
             foreach (ILevelInfo key in keyAttributes)
             {
-                string systemp = key.ExtData.GetValue("Relationships");
-                if (!string.IsNullOrEmpty(systemp))
+                string relationships = key.ExtData.GetValue("Relationships");
+                if (!string.IsNullOrEmpty(relationships))
                 {
-                    string[] systemps = systemp.Split(',');
-                    foreach (string relationship in systemps)
+                    string[] relationshipNames = relationships.Split(',');
+                    foreach (string relationship in relationshipNames)
                     {
                         if (!string.IsNullOrEmpty(relationship))
                         {
@@ -82,8 +82,7 @@ namespace VALRELIO.BI.Cube
 
         protected T GetExtendData<T>(ILevelInfo levelInfo)
         {
-            Type type = typeof(T);
-            string typeName = type.Name;
+            string typeName = typeof(T).Name;
             if (levelInfo.ExtData.HasExtendData(typeName))
             {
                 string value = levelInfo.ExtData.GetValue(typeName);

@@ -37,18 +37,18 @@ namespace VALRELIO.BI.Cube
             //为其余层级创建属性
             for (int i = 0; i < dim.LevelInfos.Count; i++)
             {
-                ILevelInfo levelInfo1 = dim.LevelInfos[i];
+                ILevelInfo currentLevelInfo = dim.LevelInfos[i];
                 //Key层级已经建过，在循环中不应再建
-                if (levelInfo1 == levelInfo)
+                if (currentLevelInfo == levelInfo)
                 {
                     continue;
                 }
 
                 noKey = AttributeUsage.Regular;
-                dataTableInfo = BIDatatableInfoContainer.Instance.GetDataTable(dim.Namespace + "." + levelInfo1.DwTable);
-                name = levelInfo1.Name;
-                defaultAlias = AliasHelper.GetDefaultAlias(levelInfo1.Alias, levelInfo1.Name);
-                mddb.CreateLevel(defaultAlias, name, levelInfo1.DwTable, dataTableInfo.PrimaryKey.Columns[0].ColumnName, levelInfo1.DwValue, noKey,orderBy, type, true);
+                dataTableInfo = BIDatatableInfoContainer.Instance.GetDataTable(dim.Namespace + "." + currentLevelInfo.DwTable);
+                name = currentLevelInfo.Name;
+                defaultAlias = AliasHelper.GetDefaultAlias(currentLevelInfo.Alias, currentLevelInfo.Name);
+                mddb.CreateLevel(defaultAlias, name, currentLevelInfo.DwTable, dataTableInfo.PrimaryKey.Columns[0].ColumnName, currentLevelInfo.DwValue, noKey,orderBy, type, true);
 
             }
             //创建层次结构

@@ -47,10 +47,10 @@ namespace VALRELIO.BI.Cube
         {
             //目前仅仅设定维度只有一级情况
             IEntityLevelInfo root = dim.LevelInfos[0] as IEntityLevelInfo;
-            string first = root.DwTable;
-            string second = "SYS_PERENTKEY";
-            string third = "SYS_KEY";
-            mddb.CreateViewRelation(first, second, first, third);
+            string tableName = root.DwTable;
+            string parentKeyColumn = "SYS_PERENTKEY";
+            string keyColumn = "SYS_KEY";
+            mddb.CreateViewRelation(tableName, parentKeyColumn, tableName, keyColumn);
             //更新视图
             mddb.UpdateView();
         }
