@@ -292,8 +292,8 @@ namespace VALRELIO.BI.Cube
                         //添加主-外键关系
                         string pkField = fk.Columns[0].ColumnName;
                         //维度中，若存在TableName ==FactTable主键主表的维度，即创建关联
-                        ILevelInfo subtleLevel = dim.DimInfo.MinLevel();
-                        if (GetForeignTableName(fk) == subtleLevel.DwTable)
+                        ILevelInfo minLevel = dim.DimInfo.MinLevel();
+                        if (GetForeignTableName(fk) == minLevel.DwTable)
                         {
                             string dimName = AliasHelper.GetDefaultAlias(dim.DimInfo.Alias, dim.DimInfo.Name);
 
@@ -379,7 +379,7 @@ namespace VALRELIO.BI.Cube
             return dims;
         }
 
-        private ILevelInfo GetSubtleLevel(IDimInfo dim)
+        private ILevelInfo GetMinLevel(IDimInfo dim)
         {
             return dim.LevelInfos[dim.LevelInfos.Count - 1];
         }

@@ -74,7 +74,7 @@ namespace VALRELIO.BI.Cube
 
         void CreatePartition(string tableName, DateTime dateTime);
 
-        bool CreateView(string viewName, string id, string dwConnectionString, List<string> sqls);
+        bool CreateView(string viewName, string id, string dwConnectionString, List<string> tableNames);
 
         void CreateViewRelation(string parFkTableName, string parFkColumnName, string parPkTableName, string parPkColumnName);
 

@@ -478,8 +478,8 @@ namespace VALRELIO.BI.Cube
                 this.dimAttrib.AttributeHierarchyOrdered = true;
                 this.dimAttrib.IsAggregatable = true;
 
-                DataItem dicmDi = CreateDataItem(dataSourceView, table, keyColumn);
-                this.dimAttrib.KeyColumns.Add(dicmDi);
+                DataItem keyColumnDI = CreateDataItem(dataSourceView, table, keyColumn);
+                this.dimAttrib.KeyColumns.Add(keyColumnDI);
 
                 if (!string.IsNullOrEmpty(nameColumn))
                 {
